@@ -90,7 +90,6 @@ while (true)
         }
 
         var bytes = await File.ReadAllBytesAsync(Path.Combine(pastaPublicada, pedido));
-        resposta.ContentType = pedido.EndsWith(".json", StringComparison.Ordinal) ? "application/json" : "application/gzip";
         resposta.ContentLength64 = bytes.Length;
         await resposta.OutputStream.WriteAsync(bytes);
     });

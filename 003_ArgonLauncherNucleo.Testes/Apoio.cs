@@ -18,6 +18,9 @@ public sealed class ServidorFalso : HttpMessageHandler
 
     public ConcurrentQueue<string> BlobsPedidos { get; } = new();
 
+    /// <summary>Se dado, roda antes de servir cada blob; o teste o usa para segurar um download.</summary>
+    public Func<Task>? AntesDoBlob { get; set; }
+
     /// <summary>Troca o manifesto servido por um da versão dada com estes arquivos.</summary>
     public void Publicar(string versao, Dictionary<string, byte[]> arquivos)
     {
@@ -42,17 +45,18 @@ public sealed class ServidorFalso : HttpMessageHandler
         respostas["manifest.json"] = JsonSerializer.SerializeToUtf8Bytes(manifesto);
     }
 
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage pedido, CancellationToken cancelamento)
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage pedido, CancellationToken cancelamento)
     {
         var caminho = pedido.RequestUri!.AbsolutePath[(new Uri(UrlBase).AbsolutePath.Length + 1)..];
         if (caminho != "manifest.json")
         {
             BlobsPedidos.Enqueue(caminho);
+            await (AntesDoBlob?.Invoke() ?? Task.CompletedTask);
         }
 
-        return Task.FromResult(respostas.TryGetValue(caminho, out var conteudo)
+        return respostas.TryGetValue(caminho, out var conteudo)
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(conteudo) }
-            : new HttpResponseMessage(HttpStatusCode.NotFound));
+            : new HttpResponseMessage(HttpStatusCode.NotFound);
     }
 }
 

@@ -21,6 +21,29 @@ public sealed class RegrasDoNucleoTestes : ComPastaTemporaria
     }
 
     [Fact]
+    public async Task CancelarComItensNaFila_SoVoltaDepoisQueOsDownloadsIniciadosTerminam()
+    {
+        Local.Escolher(Local.PastaSugerida);
+        Servidor.Publicar("1.0.0", Arquivos(("a.txt", "a"), ("b.txt", "b")));
+        var manifesto = await Atualizador.BuscarManifestoAsync(ServidorFalso.UrlBase, CancellationToken.None);
+        using var cancelamento = new CancellationTokenSource();
+        var downloadIniciadoTerminou = false;
+        Servidor.AntesDoBlob = async () =>
+        {
+            // O segundo item ainda espera a vaga da única conexão quando o jogador cancela.
+            cancelamento.Cancel();
+            await Task.Delay(200);
+            downloadIniciadoTerminou = true;
+        };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            Atualizador.AplicarAtualizacaoAsync(PastaDoJogo, ServidorFalso.UrlBase, manifesto, 1, null, cancelamento.Token));
+
+        Assert.True(downloadIniciadoTerminou);
+        Assert.Single(Servidor.BlobsPedidos);
+    }
+
+    [Fact]
     public void ResolverCaminhoSeguro_RecusaOQueSaiDaPastaDoJogo()
     {
         var jogo = Path.Combine(Raiz, "Jogo");

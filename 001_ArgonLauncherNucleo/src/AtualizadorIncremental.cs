@@ -188,8 +188,17 @@ public sealed class AtualizadorIncremental
         foreach (var item in plano.ArquivosParaBaixar)
         {
             // Waiting before the task starts caps running downloads at the limit. Cancelling here
-            // stops further items from being queued.
-            await semaforo.WaitAsync(cancelamento);
+            // stops further items from being queued, but the started downloads are awaited first,
+            // so none of them releases the semaphore after it is disposed.
+            try
+            {
+                await semaforo.WaitAsync(cancelamento);
+            }
+            catch (OperationCanceledException)
+            {
+                await Task.WhenAll(tarefas);
+                throw;
+            }
             tarefas.Add(Task.Run(async () =>
             {
                 try

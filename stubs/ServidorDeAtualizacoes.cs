@@ -4,7 +4,7 @@
 //
 // Uso: dotnet run stubs/ServidorDeAtualizacoes.cs -- <pasta do jogo> <versão> <porta> [executável] [notas] [servidorWs]
 // Publicar uma versão nova é parar e iniciar de novo sobre a pasta mudada, com outra versão.
-#:project ../001_ArgonLauncherNucleo/ArgonLauncherNucleo.csproj
+#:project ../ArgonLauncher.Nucleo/ArgonLauncher.Nucleo.csproj
 #:property PublishAot=false
 
 using System.IO.Compression;

@@ -20,7 +20,7 @@ public sealed class AtualizadorIncremental
     /// stays inside the same folder, and an interrupted download never leaves a half-written file
     /// under the real name.
     /// </summary>
-    private const string NomeArquivoTemporario = ".tmp";
+    private const string SufixoDoArquivoTemporario = ".tmp";
 
     private readonly HttpClient clienteHttp;
 
@@ -273,7 +273,7 @@ public sealed class AtualizadorIncremental
             Directory.CreateDirectory(pastaDoArquivoFinal);
         }
 
-        var caminhoTemporario = destinoFinal + NomeArquivoTemporario;
+        var caminhoTemporario = destinoFinal + SufixoDoArquivoTemporario;
         var enderecoDoBlob = $"{urlBase.TrimEnd('/')}/{item.Blob.TrimStart('/')}";
 
         try

@@ -9,7 +9,7 @@ public static class VerificadorDeArquivos
 {
     private static readonly HashSet<string> ArquivosPreservados = new(StringComparer.OrdinalIgnoreCase)
     {
-        "servidor.txt", "versao_local.txt", "arquivos_instalados.txt", ".instalacao_unamed",
+        "servidor.txt", AtualizadorIncremental.ArquivoVersaoLocal, AtualizadorIncremental.ArquivoListaDeInstalados, LocalDeInstalacao.ArquivoDeMarca,
     };
 
     /// <summary>

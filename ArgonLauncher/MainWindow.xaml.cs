@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
@@ -22,9 +23,9 @@ public partial class MainWindow : Window
     private static readonly SolidColorBrush CorStatusErro = CriarPincel("#EE7268");
 
     private readonly string pastaDoLauncher = AppContext.BaseDirectory;
-    private readonly AtualizadorIncremental atualizador = new AtualizadorIncremental(null);
+    private readonly AtualizadorIncremental atualizador = new AtualizadorIncremental();
     private ConfiguracaoDoLauncher configuracao = new ConfiguracaoDoLauncher();
-    private LocalDeInstalacao localDeInstalacao = new LocalDeInstalacao("Jogo sem nome", null);
+    private LocalDeInstalacao localDeInstalacao = new LocalDeInstalacao("Jogo sem nome");
     private ManifestoRemoto? manifestoAtual;
     private CancellationTokenSource? cancelamentoAtual;
     private bool ocupado;
@@ -48,7 +49,7 @@ public partial class MainWindow : Window
         this.Title = this.configuracao.NomeJogo;
         // The field is recreated with the configured name because the initial value uses a
         // placeholder name.
-        this.localDeInstalacao = new LocalDeInstalacao(this.configuracao.NomeJogo, null);
+        this.localDeInstalacao = new LocalDeInstalacao(this.configuracao.NomeJogo);
 
         if (this.localDeInstalacao.JaEscolheu)
         {
@@ -471,7 +472,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        Process.Start(new ProcessStartInfo
         {
             FileName = pastaAberta,
             UseShellExecute = true,
@@ -533,7 +534,7 @@ public partial class MainWindow : Window
         string wsSeguro = string.IsNullOrWhiteSpace(ws)
             ? string.Empty
             : ws.Replace("\"", string.Empty, StringComparison.Ordinal).TrimEnd('\\');
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        Process.Start(new ProcessStartInfo
         {
             FileName = caminhoExecutavel,
             WorkingDirectory = pastaJogo,
